@@ -1,0 +1,34 @@
+using System;
+using System.Windows.Data;
+
+namespace BravetoMnstbpControlWPF.Converter
+{
+    public class HexConverter : IValueConverter
+    {
+        public object Convert(object value, Type type, object parameter, System.Globalization.CultureInfo culture)
+        {
+            // The unboxing cast throws unless value is a boxed uint. For example, 255 is shown as
+            // 0x000000FF.
+            uint val = (uint)value;
+            string str = String.Format("0x{0:X8}", val);
+            return str;
+        }
+        public object ConvertBack(object value, Type type, object parameter, System.Globalization.CultureInfo culture)
+        {
+            // Any non-string value makes this cast throw before the try block.
+            string str = (string)value;
+            uint result;
+            try
+            {
+                // Accepts an optional 0x prefix. Null gives 0, and text that is not valid hex or
+                // is too large also ends as 0.
+                result = System.Convert.ToUInt32(str, 16);
+            }
+            catch
+            {
+                result = 0;
+            }
+            return result;
+        }
+    }
+}
