@@ -1,0 +1,9 @@
+namespace BravetoMnstbpControlWPF.Model
+{
+    /// <summary>
+    /// コマンド情報
+    /// </summary>
+    public static class CmdInfo
+    {
+    }
+}
