@@ -688,8 +688,8 @@ namespace TorriVo
                         SIDType = data_part[i++];
                         for (int j = 0; j < 4; j++)
                         {
-                            SIDLower |= data_part[i++];
                             SIDLower <<= 8;
+                            SIDLower |= data_part[i++];
                         }
                         SIDParent = SIDLower;
 

@@ -42,5 +42,17 @@ namespace TorriVo.Tests
                 Assert.Equal(new System.Tuple<int, uint>(0, 0x05a895f1), await rig.Control.GetAppIdOfParentDevice());
             }
         }
+
+        [Fact]
+        public async Task RebootReportsTheParentSid()
+        {
+            using (var rig = new Rig(sid: 0x81020304))
+            {
+                rig.Control.RebootParentDevice();
+                await Task.Delay(300);
+
+                Assert.Equal(unchecked((int)0x81020304), rig.Control.GetSidOfParentDevice());
+            }
+        }
     }
 }
