@@ -81,8 +81,11 @@ namespace Monostick
             disposed = true;
             pushTimer.Dispose();
             reader.Join();
-            close(slave);
-            close(master);
+            lock (lockDevice)
+            {
+                close(slave);
+                close(master);
+            }
         }
 
         private void readLoop()
@@ -259,6 +262,10 @@ namespace Monostick
         {
             lock (lockDevice)
             {
+                if (disposed)
+                {
+                    return;
+                }
                 foreach (var c in children.Where(c => c.DataRegister[Constants.DATA_REGISTER_ADDR.START_MEASUREMNT] == 1))
                 {
                     uint seconds = (uint)(c.Clock - date0).TotalSeconds;

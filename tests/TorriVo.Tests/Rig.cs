@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 using Xunit;
 
 namespace TorriVo.Tests
@@ -10,17 +12,31 @@ namespace TorriVo.Tests
     {
         public readonly Monostick.Monostick Device;
         public readonly BravetoMnstbpControl Control = new BravetoMnstbpControl();
+        public readonly BlockingCollection<ADValBufferDataRecievedEventArgs> Pushes = new BlockingCollection<ADValBufferDataRecievedEventArgs>();
 
         public Rig(int[] ad = null, uint appId = 0x05a895f1, int ch = 1, uint sid = 0x81000001)
         {
             Device = new Monostick.Monostick(new byte[] { 1, 2 }, ad, appId, ch, sid);
             Assert.Equal(0, Control.Open(Device.PortName));
+            Control.OnADValBufferDataArrived += args => Pushes.Add(args);
+        }
+
+        /// <summary>
+        /// The next OnADValBufferDataArrived, waited for up to 5 s.
+        /// </summary>
+        public ADValBufferDataRecievedEventArgs NextPush()
+        {
+            Assert.True(Pushes.TryTake(out var args, 5000), "no AD values arrived");
+            return args;
         }
 
         public void Dispose()
         {
-            Control.Close();
+            // The stand-in falls silent first: the library's DataReceived handler throws if the
+            // port closes under it.
             Device.Dispose();
+            Thread.Sleep(100);
+            Control.Close();
         }
     }
 }
