@@ -1407,9 +1407,9 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 p += 3;
                 vm.BP.sRetry = holdRegister[p++];
                 vm.BP.rcrlim = holdRegister[p++];
-                float user_offset = BitConverter.ToSingle(holdRegister, p);
+                vm.BP.offset = BitConverter.ToSingle(holdRegister, p);
                 p += 4;
-                float user_gain = BitConverter.ToSingle(holdRegister, p);
+                vm.BP.gain = BitConverter.ToSingle(holdRegister, p);
                 p += 4;
                 // Always 8 characters. Zero padding stays in the string as '\0', so Length is 8
                 // and still passes the ≤ 8 check when sent back.
