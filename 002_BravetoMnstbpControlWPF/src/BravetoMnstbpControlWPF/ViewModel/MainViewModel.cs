@@ -528,7 +528,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 int iRet = 0;
                 foreach (TwlS01lcHandleViewModel vm in TwlS01lcHandleViewModels)
                 {
-                    int ret = await bravetoMnstbpControl.ForceDataRegister(id, 1, 1, new byte[] { 0x01});
+                    iRet = await bravetoMnstbpControl.ForceDataRegister(id, 1, 1, new byte[] { 0x01});
                     if (iRet == 0)
                     {
                         printLog(string.Format("ID{0}:コマンド送信成功/データ送信開始", vm.ID));
