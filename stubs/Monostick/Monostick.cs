@@ -61,7 +61,7 @@ namespace Monostick
                 throw new InvalidOperationException("posix_openpt failed: " + Marshal.GetLastWin32Error());
             }
             var name = new byte[256];
-            ptsname_r(master, name, name.Length);
+            ptsname_r(master, name, (UIntPtr)name.Length);
             PortName = System.Text.Encoding.ASCII.GetString(name, 0, Array.IndexOf(name, (byte)0));
             // The stand-in keeps the slave open itself, so reading the master does not fail with
             // EIO while the host has the port closed, and the port can be opened again.
@@ -94,7 +94,7 @@ namespace Monostick
             var pfd = new[] { new PollFd { fd = master, events = POLLIN } };
             while (!disposed)
             {
-                if (poll(pfd, 1, 100) <= 0)
+                if (poll(pfd, (UIntPtr)1, 100) <= 0)
                 {
                     continue;
                 }
@@ -345,12 +345,12 @@ namespace Monostick
         [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
         [DllImport("libc")] private static extern int grantpt(int fd);
         [DllImport("libc")] private static extern int unlockpt(int fd);
-        [DllImport("libc")] private static extern int ptsname_r(int fd, byte[] buf, int buflen);
+        [DllImport("libc")] private static extern int ptsname_r(int fd, byte[] buf, UIntPtr buflen);
         [DllImport("libc")] private static extern int open(string path, int flags);
         [DllImport("libc")] private static extern int close(int fd);
         [DllImport("libc")] private static extern IntPtr read(int fd, byte[] buf, IntPtr count);
         [DllImport("libc")] private static extern IntPtr write(int fd, byte[] buf, IntPtr count);
-        [DllImport("libc")] private static extern int poll([In, Out] PollFd[] fds, uint nfds, int timeout);
+        [DllImport("libc")] private static extern int poll([In, Out] PollFd[] fds, UIntPtr nfds, int timeout);
         [DllImport("libc")] private static extern int tcgetattr(int fd, byte[] termios);
         [DllImport("libc")] private static extern int tcsetattr(int fd, int optional_actions, byte[] termios);
         [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
