@@ -149,11 +149,8 @@ namespace Monostick
         // Device to host: the same frame, followed by 0x04.
         private void send(List<byte> data)
         {
-            var packet = new List<byte> { 0xA5, 0x5A, (byte)(0x80 | data.Count >> 8), (byte)data.Count };
-            packet.AddRange(data);
-            packet.Add(data.Aggregate((byte)0, (x, y) => (byte)(x ^ y)));
-            packet.Add(0x04);
-            write(master, packet.ToArray(), (IntPtr)packet.Count);
+            var packet = TweliteCommand.generate_packet(data.ToArray(), data.Count).Append((byte)0x04).ToArray();
+            write(master, packet, (IntPtr)packet.Length);
         }
 
         private static IEnumerable<byte> bigEndian(uint v, int size)
