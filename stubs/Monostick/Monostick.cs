@@ -173,14 +173,14 @@ namespace Monostick
                 return;
             }
             byte id = d[0], responseID = d[1], fcode = d[2], start = d[3], count = d[4];
+            bool isData = fcode == Constants.FCODE.FCODE_READ_DATA_REGISTER || fcode == Constants.FCODE.FCODE_FORCE_DATA_REGISTER;
+            bool isWrite = fcode == Constants.FCODE.FCODE_FORCE_DATA_REGISTER || fcode == Constants.FCODE.FCODE_PRESET_HOLD_REGISTER;
+            if (!isData && !isWrite && fcode != Constants.FCODE.FCODE_READ_HOLD_REGISTER)
+            {
+                return;
+            }
             foreach (var c in children.Where(c => id == 0x78 || c.ID == id))
             {
-                bool isData = fcode == Constants.FCODE.FCODE_READ_DATA_REGISTER || fcode == Constants.FCODE.FCODE_FORCE_DATA_REGISTER;
-                bool isWrite = fcode == Constants.FCODE.FCODE_FORCE_DATA_REGISTER || fcode == Constants.FCODE.FCODE_PRESET_HOLD_REGISTER;
-                if (!isData && !isWrite && fcode != Constants.FCODE.FCODE_READ_HOLD_REGISTER)
-                {
-                    continue;
-                }
                 byte[] register = isData ? c.DataRegister : c.HoldRegister;
                 if (start + count > register.Length || (isWrite && d.Length < 5 + count))
                 {
