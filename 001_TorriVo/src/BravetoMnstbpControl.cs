@@ -69,8 +69,10 @@ namespace TorriVo
         {
             if(serialPort.IsOpen)
             {
-                serialPort.Close();
+                Close();
             }
+            // A fresh port each time, so the DataReceived handler below is the only one it has.
+            serialPort = new SerialPort();
 
             serialPort.PortName = serialPortNumber;
             serialPort.BaudRate = 115200;
@@ -82,10 +84,16 @@ namespace TorriVo
             serialPort.DataReceived += (s, e) => {
                 SerialPort sp = (SerialPort)s;
 
-                int rcv_length = sp.BytesToRead;
-                byte[] data = new byte[rcv_length];
+                byte[] data;
                 lock (lockserial)
                 {
+                    // Close takes the same lock, so the port cannot close between this check and the read.
+                    if (!sp.IsOpen)
+                    {
+                        return;
+                    }
+                    int rcv_length = sp.BytesToRead;
+                    data = new byte[rcv_length];
                     serialPort.Read(data, 0, data.Length);
                 }
 
@@ -118,9 +126,12 @@ namespace TorriVo
         {
             try
             {
-                if(serialPort.IsOpen)
+                lock (lockserial)
                 {
-                    serialPort.Close();
+                    if(serialPort.IsOpen)
+                    {
+                        serialPort.Close();
+                    }
                 }
             }
             catch (Exception)

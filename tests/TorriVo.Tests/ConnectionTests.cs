@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -16,6 +17,26 @@ namespace TorriVo.Tests
                 Assert.False(rig.Control.IsOpen);
                 Assert.Equal(0, rig.Control.Open(rig.Device.PortName));
                 Assert.True(rig.Control.IsOpen);
+            }
+        }
+
+        [Fact]
+        public async Task ReopeningWhileChildrenPushKeepsReceiving()
+        {
+            using (var rig = new Rig())
+            {
+                Assert.Equal(0, await rig.Control.ForceDataRegister(1, 1, 1, new byte[] { 1 }));
+                Assert.Equal(0, await rig.Control.ForceDataRegister(2, 1, 1, new byte[] { 1 }));
+                rig.NextPush();
+                var until = DateTime.Now.AddSeconds(3);
+                while (DateTime.Now < until)
+                {
+                    rig.Control.Close();
+                    Assert.Equal(0, rig.Control.Open(rig.Device.PortName));
+                }
+                while (rig.Pushes.TryTake(out _)) { }
+
+                Assert.NotNull(rig.NextPush());
             }
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Threading;
 using Xunit;
 
 namespace TorriVo.Tests
@@ -32,11 +31,8 @@ namespace TorriVo.Tests
 
         public void Dispose()
         {
-            // The stand-in falls silent first: the library's DataReceived handler throws if the
-            // port closes under it.
-            Device.Dispose();
-            Thread.Sleep(100);
             Control.Close();
+            Device.Dispose();
         }
     }
 }
