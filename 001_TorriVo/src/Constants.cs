@@ -48,12 +48,8 @@ namespace TorriVo
             public const byte tRATEL        = 24;
             public const byte SRETRY        = 27;
             public const byte RCRLIM        = 28;
-            /// <summary>
-            /// USER_GAIN sits at 29 but the label table lists user_offset at 29..32 and user_gain
-            /// at 33..36, so labels and addresses disagree for these two fields.
-            /// </summary>
-            public const byte USER_GAIN     = 29;
-            public const byte USER_OFFSET   = 33;
+            public const byte USER_OFFSET   = 29;
+            public const byte USER_GAIN     = 33;
             public const byte UNIT          = 37;
             public const byte RAW_DATA_ZERO = 45;  /* ゼロを測定したときの測定値。ユーザゲインを設定する際の計算で使用する。 */
             public const byte RAW_DATA_NEG3 = 48;  /*  -3.00msで測定したときの測定値。ユーザゲインを設定する際の計算で使用する。 */

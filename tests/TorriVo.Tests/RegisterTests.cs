@@ -52,5 +52,12 @@ namespace TorriVo.Tests
                 Assert.Equal(-2, await rig.Control.PresetHoldRegister(1, 53, 2, new byte[] { 1, 2 }));
             }
         }
+
+        [Fact]
+        public void UserOffsetAndGainAddressesPointAtTheirLabels()
+        {
+            Assert.Equal("user_offset[0]", Constants.HoldRegisterContents[Constants.HOLD_REGISTER_ADDR.USER_OFFSET]);
+            Assert.Equal("user_gain[0]", Constants.HoldRegisterContents[Constants.HOLD_REGISTER_ADDR.USER_GAIN]);
+        }
     }
 }
