@@ -277,12 +277,15 @@ namespace TorriVo
 
         private byte get_new_response_id()
         {
-            responseID++;
-            if (responseID > 0x7f)
+            lock (lockResponse)
             {
-                responseID = 0;
+                responseID++;
+                if (responseID > 0x7f)
+                {
+                    responseID = 0;
+                }
+                return responseID;
             }
-            return responseID;
         }
 
         public async Task<Tuple<int, byte[]>> ReadHoldRegister(byte id, byte start_addr, int num_register)
@@ -370,6 +373,8 @@ namespace TorriVo
                 return -2;
             }
 
+            // Its own buffer: the receive thread calls this to answer a push while another command is being built.
+            byte[] data_part = new byte[this.data_part.Length];
             int i = 0;
 
             data_part[i++] = id;
@@ -393,7 +398,10 @@ namespace TorriVo
 
         public async Task<Tuple<int, List<byte>>> SearchChildUnitAsync(int span_retry, int num_retry)
         {
-            twlS01lcHandles.Clear();
+            lock (lockTwlS01lcHandles)
+            {
+                twlS01lcHandles.Clear();
+            }
             List<byte> ids = null;
 
             if (!IsOpen)
@@ -464,7 +472,10 @@ namespace TorriVo
             {
                 for (int i = 0; i < num_retry; i++)
                 {
-                    serialPort.Write(send_packet, 0, send_packet.Length);
+                    lock (lockserial)
+                    {
+                        serialPort.Write(send_packet, 0, send_packet.Length);
+                    }
                     await Task.Delay(rcv_time_out);
                 }
                 return 0;
@@ -478,7 +489,10 @@ namespace TorriVo
                 if (!serialPort.IsOpen)
                     continue;
 
-                serialPort.Write(send_packet, 0, send_packet.Length);
+                lock (lockserial)
+                {
+                    serialPort.Write(send_packet, 0, send_packet.Length);
+                }
                 int num_rcv_check = rcv_time_out / span_rcv_check;
 
                 for (int j = 0; j < num_rcv_check; j++)
@@ -555,7 +569,10 @@ namespace TorriVo
                 ack = new AckParent();
                 ack.code1 = code1;
                 ack.code2 = code2;
-                ackParents.Add(ack);
+                lock (lockResponse)
+                {
+                    ackParents.Add(ack);
+                }
             }
             ack.nAck = 0;
 
@@ -593,6 +610,7 @@ namespace TorriVo
             {
                 i++;
 
+                lock (lockResponse)
                 { // Å´Å´Å´çƒè∏èàóù
                     var ack = ackParents.FirstOrDefault((p) => p.code1 == data_part[i] && p.code2 == data_part[i + 1]);
                     if (ack != null)
@@ -688,13 +706,13 @@ namespace TorriVo
 
                         for (int j = 0; j < 4; j++)
                         {
-                            SIDMiddle |= data_part[i++];
                             SIDMiddle <<= 8;
+                            SIDMiddle |= data_part[i++];
                         }
                         for (int j = 0; j < 4; j++)
                         {
-                            SIDUpper |= data_part[i++];
                             SIDUpper <<= 8;
+                            SIDUpper |= data_part[i++];
                         }
                         SIDType = data_part[i++];
                         for (int j = 0; j < 4; j++)
@@ -1086,7 +1104,10 @@ namespace TorriVo
                 ack = new AckParent();
                 ack.code1 = code1;
                 ack.code2 = code2;
-                ackParents.Add(ack);
+                lock (lockResponse)
+                {
+                    ackParents.Add(ack);
+                }
             }
             ack.nAck = 0;
 
