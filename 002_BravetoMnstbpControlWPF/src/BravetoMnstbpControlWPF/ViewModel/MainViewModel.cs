@@ -423,8 +423,9 @@ namespace BravetoMnstbpControlWPF.ViewModel
         public MainViewModel()
         {
             // Events from the control library can add rows off the UI thread. Synchronization lets
-            // WPF bindings read the collection while it changes.
-            BindingOperations.EnableCollectionSynchronization(TwlS01lcHandleViewModels, new Object());
+            // WPF bindings read the collection while it changes; adding and removing rows takes
+            // the same lock.
+            BindingOperations.EnableCollectionSynchronization(TwlS01lcHandleViewModels, lockBoadParams);
 
             // The fixed setting.ini path overrides the check_span, times_retry and span_retry
             // defaults above.
@@ -468,7 +469,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
 
                 NotWaitingCommandAck = false;
                 printLog("子機サーチ開始");
-                Tuple<int, List<byte>> ret = await bravetoMnstbpControl.SearchChildUnitAsync(400,3);
+                Tuple<int, List<byte>> ret = await bravetoMnstbpControl.SearchChildUnitAsync(span_retry, times_retry);
                 NotWaitingCommandAck = true;
                 printLog("子機サーチ終了");
             });
@@ -528,7 +529,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 int iRet = 0;
                 foreach (TwlS01lcHandleViewModel vm in TwlS01lcHandleViewModels)
                 {
-                    iRet = await bravetoMnstbpControl.ForceDataRegister(id, 1, 1, new byte[] { 0x01});
+                    iRet = await bravetoMnstbpControl.ForceDataRegister(vm.ID, 1, 1, new byte[] { 0x01});
                     if (iRet == 0)
                     {
                         printLog(string.Format("ID{0}:コマンド送信成功/データ送信開始", vm.ID));
@@ -609,6 +610,8 @@ namespace BravetoMnstbpControlWPF.ViewModel
                  else
                  {
                      TwlS01lcHandleViewModel vm = TwlS01lcHandleViewModels.Where(p => p.ID == id).FirstOrDefault();
+                     if (vm == null)
+                         return;
                      vm.OADates.Clear();
                      vm.Vals.Clear();
                  }
@@ -633,6 +636,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                  {
                      if (vm.BP == null)
                          continue;
+                     iRet = 0;
 
                      uint appid = vm.BP.Appid;
                      byte ch = vm.BP.ch;
@@ -776,7 +780,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                      // are little-endian. mRateH takes 2 bytes (max 600), and tRateH, mRateL and
                      // tRateL take 3 bytes each (86400 = 0x015180 still fits). Moving or resizing
                      // a field shifts every later offset.
-                     bravetoMnstbpControl.PresetHoldRegister(vm.ID, addr_write, size_write, new byte[]
+                     iRet = await bravetoMnstbpControl.PresetHoldRegister(vm.ID, addr_write, size_write, new byte[]
                                             {
                                               (byte)vm.BP.Appid,           (byte)(vm.BP.Appid >>   8), (byte)(vm.BP.Appid >> 16), (byte)(vm.BP.Appid >> 24),
                                               vm.ID,
@@ -891,14 +895,17 @@ namespace BravetoMnstbpControlWPF.ViewModel
             // their per-unit state.
             _clearChildCommand = new RelayCommand<byte>((byte id) =>
              {
-                 if (id == 120)
+                 lock (lockBoadParams)
                  {
-                     TwlS01lcHandleViewModels.Clear();
-                 }
-                 else
-                 {
-                     TwlS01lcHandleViewModel vm = _TwlS01lcHandleViewModels.FirstOrDefault(p => p.ID == id);
-                     _TwlS01lcHandleViewModels.Remove(vm);
+                     if (id == 120)
+                     {
+                         TwlS01lcHandleViewModels.Clear();
+                     }
+                     else
+                     {
+                         TwlS01lcHandleViewModel vm = _TwlS01lcHandleViewModels.FirstOrDefault(p => p.ID == id);
+                         _TwlS01lcHandleViewModels.Remove(vm);
+                     }
                  }
                  Messenger.Default.Send(new DeleteChildMesssage(id));
              });
@@ -1037,7 +1044,10 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 {
                     TwlS01lcHandleViewModel vm = TwlS01lcHandleViewModels.Where(q => q.ID == id).FirstOrDefault();
                     if (vm == null)
+                    {
+                        NotWaitingCommandAck = true;
                         return;
+                    }
 
                     vm.stat_remote = 0;
                     var result = await bravetoMnstbpControl.ReadDataRegister(id, 0, 1);
@@ -1226,7 +1236,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                         return;
                     // The payload is start flag 0x01, then the number of samples to discard, then
                     // the averaging exponent, matching the delay formula below.
-                    iRet = await bravetoMnstbpControl.ForceDataRegister(id, 7, 2, new byte[] { 0x01, discard_times, average_times });
+                    iRet = await bravetoMnstbpControl.ForceDataRegister(id, 7, 3, new byte[] { 0x01, discard_times, average_times });
                     if (iRet != 0)
                     {
                         Messenger.Default.Send(new ErrorMessage("キャリブレーションが\n失敗しました."));
@@ -1468,6 +1478,8 @@ namespace BravetoMnstbpControlWPF.ViewModel
             byte id = args.ID;
             List<TimeStampedADVal> vals = args.TimeStampedADVals;
             TwlS01lcHandleViewModel vm = TwlS01lcHandleViewModels.Where(q => q.ID == id).FirstOrDefault();
+            if (vm == null)
+                return;
             foreach (TimeStampedADVal val in vals)
             {
                 vm.AddVal(val.Dt, val.ADVal);
@@ -1490,7 +1502,10 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 if (vm == null)
                 {
                     vm = new TwlS01lcHandleViewModel { ID = args.ID };
-                    TwlS01lcHandleViewModels.Add(vm);
+                    lock (lockBoadParams)
+                    {
+                        TwlS01lcHandleViewModels.Add(vm);
+                    }
                     read_hold_register_async(args.ID);
 
                 }
