@@ -135,17 +135,24 @@ namespace WirelessLoadcell
 						// 読み込めてるのでiniファイルの値をプロパティにセットする。
 						TypeConverter cv = TypeDescriptor.GetConverter(p.PropertyType);
 						// ConvertFrom uses the property type's converter; a value that does not
-						// parse throws here instead of clearing bRet.
-						object wObj = cv.ConvertFrom(sRetInstring);
-						thisType.GetProperty(sProName).SetValue(this, wObj);
+						// parse counts as a failure and leaves the property unchanged.
+						try
+						{
+							object wObj = cv.ConvertFrom(sRetInstring);
+							thisType.GetProperty(sProName).SetValue(this, wObj);
+						}
+						catch (Exception)
+						{
+							bResult = false;
+						}
 
 					}
 					// 戻りもチェックしとく
 					bRet &= bResult;
 				}
 			}
-			// True only if every mapped key was found; the remaining properties are still loaded
-			// when one is missing.
+			// True only if every mapped key was found and parsed; the remaining properties are
+			// still loaded when one is missing or does not parse.
 			return bRet;
 		}
 
@@ -275,10 +282,8 @@ namespace WirelessLoadcell
 		#region >>iniファイル取り扱い<<
 		// --------------------- iniファイル取り扱いメソッド -------------------------------------
 		//		iniファイル読込
-		public bool LoadIniData(string sSection, string sKey, string sDefault, string sReadString)
+		public bool LoadIniData(string sSection, string sKey, string sDefault, out string sReadString)
 		{
-			// The out value is discarded into a by-value parameter, so callers of this overload
-			// only learn success or failure.
 			return LoadIniData(sSection, sKey, sDefault, m_IniFilePath, out sReadString);
 		}
 

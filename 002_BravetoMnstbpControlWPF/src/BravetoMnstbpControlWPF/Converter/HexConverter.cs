@@ -20,13 +20,13 @@ namespace BravetoMnstbpControlWPF.Converter
             uint result;
             try
             {
-                // Accepts an optional 0x prefix. Null gives 0, and text that is not valid hex or
-                // is too large also ends as 0.
+                // Accepts an optional 0x prefix. Null gives 0; text that is not valid hex or is
+                // too large leaves the source value unchanged.
                 result = System.Convert.ToUInt32(str, 16);
             }
             catch
             {
-                result = 0;
+                return Binding.DoNothing;
             }
             return result;
         }

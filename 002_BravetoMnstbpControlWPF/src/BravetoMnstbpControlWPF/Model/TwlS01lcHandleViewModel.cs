@@ -167,13 +167,14 @@ namespace BravetoMnstbpControlWPF.Model
             cnt_rcv++;
 
             #region　スケール計算のしまつ
-            // Example: RawDataZero 1000 and RawDataNeg3 400 give e = -600. A reading of 1600 gives
-            // 600 * -3 / -600 = 3, then (3 + offset) * gain. A zero e or a non-positive q leaves
-            // the difference unscaled.
+            // Example: RawDataZero 1000 and RawDataNeg3 400 give e = -600. A reading of 400 gives
+            // -600 * -3 / -600 = -3, then (-3 + offset) * gain. Readings at or above zero use the
+            // RawDataPos3 span q the same way. A zero e or a non-positive q leaves the difference
+            // unscaled.
             float cur_value = (float)val - BP.RawDataZero;
             float e = BP.RawDataNeg3 - BP.RawDataZero;
             float q = BP.RawDataPos3 - BP.RawDataZero;
-            if (cur_value >= 0f)
+            if (cur_value < 0f)
             {
                 if (e != 0f)
                 {
@@ -279,6 +280,7 @@ namespace BravetoMnstbpControlWPF.Model
             {
                 OADates.Clear();
                 Vals.Clear();
+                Dts.Clear();
                 preSamplingDatas.Clear();
             }
         }
