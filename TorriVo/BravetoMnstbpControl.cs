@@ -250,7 +250,6 @@ namespace TorriVo
             data_part[size_data_part++] = start_addr;
             data_part[size_data_part++] = num_register;
 
-            var send_packet = TweliteCommand.generate_packet(data_part, size_data_part);
             var r = await send_data_part_check_response_async(data_part, size_data_part);
             if (r != 0)
             {
@@ -618,11 +617,11 @@ namespace TorriVo
                         ack.nAck++;
                     }
 
-                    if (data_part[i] == 0xf3)
+                    if (data_part[i] == TweliteCommand.DBCMD_GET)
                     {
                         foreach (var a in ackParents)
                         {
-                            if (a.code1 == 0xf2)
+                            if (a.code1 == TweliteCommand.DBCMD_SETTING)
                             {
                                 a.nAck++;
                             }
@@ -645,7 +644,7 @@ namespace TorriVo
                         return -1;
                     }
                 }
-                else if (data_part[i] == 0xf3)
+                else if (data_part[i] == TweliteCommand.DBCMD_GET)
                 {
                     i++;
                     if (data_part[i] == 0xff)
@@ -656,7 +655,7 @@ namespace TorriVo
                     var kindOfresponse = data_part[i++];
                     switch (kindOfresponse)
                     {
-                        case 0x00:
+                        case TweliteCommand.DBCMD_SETTING_TYPE_APPID:
                             {
                                 uint appId = 0;
                                 for (int j = 0; j < 4; j++)
@@ -667,7 +666,7 @@ namespace TorriVo
                                 AppIDParent = appId;
                             }
                             break;
-                        case 0x01:
+                        case TweliteCommand.DBCMD_SETTING_TYPE_CH:
                             {
                                 uint flag = 0;
                                 for (int j = 0; j < 4; j++)
@@ -802,7 +801,7 @@ namespace TorriVo
                             byte start_addr = data_part[i++];
                             byte num_resister = data_part[i++];
 
-                            if (start_addr == 0x06)
+                            if (start_addr == Constants.DATA_REGISTER_ADDR.TIME_STAMPED_AD_VALS)
                             {
                                 int numBuffer = num_resister / 8;
 
@@ -826,7 +825,7 @@ namespace TorriVo
                                     res.NextStop = 0x00;
                                 }
 
-                                var task = this.ForceDataRegister(id, 0x02, 4, new byte[] { 0x01, res.ResponseID, res.NextEnterRemote, res.NextStop });
+                                var task = this.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.MEASUMRENT_RESPONSE, Constants.LEN_DATA_REGISTER_CONTENT.MEASUREMENT_RESPONSE, new byte[] { 0x01, res.ResponseID, res.NextEnterRemote, res.NextStop });
 
                                 List<TimeStampedADVal> timeStampedADVals = new List<TimeStampedADVal>();
 
@@ -922,18 +921,18 @@ namespace TorriVo
             var twlS01Lc = twlS01lcHandles.Where((q) => q.ID == id).FirstOrDefault();
             var holdRegisterContents = twlS01Lc.HoldRegister;
 
-            float span = BitConverter.ToSingle(holdRegisterContents, 45);
+            float zero = BitConverter.ToSingle(holdRegisterContents, Constants.HOLD_REGISTER_ADDR.RAW_DATA_ZERO);
 
-            float zero = BitConverter.ToSingle(holdRegisterContents, 48);
-            float full = BitConverter.ToSingle(holdRegisterContents, 51);
-            float weight = full - zero;
+            float neg3 = BitConverter.ToSingle(holdRegisterContents, Constants.HOLD_REGISTER_ADDR.RAW_DATA_NEG3);
+            float pos3 = BitConverter.ToSingle(holdRegisterContents, Constants.HOLD_REGISTER_ADDR.RAW_DATA_POS);
+            float span = pos3 - neg3;
 
-            if (weight == 0)
+            if (span == 0)
             {
                 return ad_val;
             }
 
-            return ((ad_val - span) * 6.0f) / weight;
+            return ((ad_val - zero) * 6.0f) / span;
         }
 
         private void send_data(byte[] data_part, int size_data_part)
@@ -1043,20 +1042,20 @@ namespace TorriVo
             {
                 return -1;
             }
-            var data_part = TweliteCommand.setting_command(0xf2, 1, (ch_mask << (11 + (ch - 1))));
+            var data_part = TweliteCommand.setting_command(TweliteCommand.DBCMD_SETTING, TweliteCommand.DBCMD_SETTING_TYPE_CH, (ch_mask << (11 + (ch - 1))));
             return await sendDataToParentReceiveResponseAsync(data_part);
         }
 
         public async void SaveRebootParentDevice()
         {
-            var data_part = TweliteCommand.setting_command(0xfe, 0, 0);
+            var data_part = TweliteCommand.setting_command(TweliteCommand.DBCMD_SAVERST, 0, 0);
             genTwePacket_sendPacket(data_part);
             await Task.Delay(200);
         }
 
         public async void RebootParentDevice()
         {
-            var data_part = TweliteCommand.setting_command(0xff, 0, 0);
+            var data_part = TweliteCommand.setting_command(TweliteCommand.DBCMD_RST, 0, 0);
             genTwePacket_sendPacket(data_part);
             await Task.Delay(200);
         }
@@ -1081,7 +1080,7 @@ namespace TorriVo
             {
                 return -1;
             }
-            var data_part = TweliteCommand.setting_command(0xf2, 0, appID);
+            var data_part = TweliteCommand.setting_command(TweliteCommand.DBCMD_SETTING, TweliteCommand.DBCMD_SETTING_TYPE_APPID, appID);
             return await sendDataToParentReceiveResponseAsync(data_part);
         }
 
@@ -1140,14 +1139,14 @@ namespace TorriVo
 
         public async Task<Tuple<int, byte>> GetChannelOfParentDevice()
         {
-            var data_part = TweliteCommand.setting_command(0xf3, 1, 0);
+            var data_part = TweliteCommand.setting_command(TweliteCommand.DBCMD_GET, TweliteCommand.DBCMD_SETTING_TYPE_CH, 0);
             int ret = await sendDataToParentReceiveResponseAsync(data_part);
             return new Tuple<int, byte>(ret, ChParent);
         }
 
         public async Task<Tuple<int, uint>> GetAppIdOfParentDevice()
         {
-            var data_part = TweliteCommand.setting_command(0xf3, 0, 0);
+            var data_part = TweliteCommand.setting_command(TweliteCommand.DBCMD_GET, TweliteCommand.DBCMD_SETTING_TYPE_APPID, 0);
             int ret = await sendDataToParentReceiveResponseAsync(data_part);
             return new Tuple<int, uint>(ret, AppIDParent);
 
