@@ -103,8 +103,6 @@ namespace BravetoMnstbpControlWPF
         /// <param name="msg"></param>
         private void confirm(ConfirmMessage msg)
         {
-            var dialogMessage = msg.DialogMessage;
-            var confirmFlg = msg.ConfirmFlg;
             ConfirmMessage.ConfirmMessageCallbackHandler callbackFunc = msg.Callback;
 
             // Dialogs must be created on the UI thread; messages may arrive from worker threads.
@@ -132,8 +130,6 @@ namespace BravetoMnstbpControlWPF
         /// <param name="msg">ダイアログメッセージ</param>
         private void alart(ErrorMessage msg)
         {
-            var dialogMessage = msg.DialogMessage;
-
             executeDispacherContext(() =>
             {
                 BravetoMnstbpControlWPF.window.ErrorWindow error = new BravetoMnstbpControlWPF.window.ErrorWindow(msg.DialogMessage);

@@ -19,8 +19,8 @@ namespace TWELITE {
             byte[] param = new byte[4 + length+1];  // header(4), checksum(1)
 
             // 送信ロジックを組み立てる
-			param[0] = (byte)0xA5;		        // start tag 1
-			param[1] = (byte)0x5A;		        // start tag 2
+			param[0] = 0xA5;		        // start tag 1
+			param[1] = 0x5A;		        // start tag 2
 			// Length field is big-endian with the top bit set; a 5-byte payload gives 0x80 0x05.
 			// Lengths above 0x7FFF would spill into that flag bit.
 			param[2] = (byte)((0x8000 + length) >> 8);
@@ -35,7 +35,7 @@ namespace TWELITE {
             {
                 chksum ^= data_part[i];
             }
-            param[4 + length] = (byte)(chksum);
+            param[4 + length] = chksum;
 
             return param;
         }

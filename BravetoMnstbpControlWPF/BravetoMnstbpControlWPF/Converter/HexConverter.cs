@@ -10,8 +10,7 @@ namespace BravetoMnstbpControlWPF.Converter
             // The unboxing cast throws unless value is a boxed uint. For example, 255 is shown as
             // 0x000000FF.
             uint val = (uint)value;
-            string str = String.Format("0x{0:X8}", val);
-            return str;
+            return String.Format("0x{0:X8}", val);
         }
         public object ConvertBack(object value, Type type, object parameter, System.Globalization.CultureInfo culture)
         {

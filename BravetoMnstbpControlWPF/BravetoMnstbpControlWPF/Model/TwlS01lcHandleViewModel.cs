@@ -201,7 +201,7 @@ namespace BravetoMnstbpControlWPF.Model
                 // プロット対象の時刻、プロット対象の値です。
                 OADates.Add(t.ToOADate());
                 Dts.Add(t);
-                Vals.Add((double)cur_value);
+                Vals.Add(cur_value);
                 LastMeasuredVal = cur_value;
                 // cnt_rcv was incremented above, so the divisor is at least 1. Example: 10
                 // received with 2 duplicates gives 0.8.
