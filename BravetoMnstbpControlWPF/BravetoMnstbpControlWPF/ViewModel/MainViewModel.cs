@@ -469,7 +469,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
 
                 NotWaitingCommandAck = false;
                 printLog("子機サーチ開始");
-                Tuple<int, List<byte>> ret = await bravetoMnstbpControl.SearchChildUnitAsync(span_retry, times_retry);
+                await bravetoMnstbpControl.SearchChildUnitAsync(span_retry, times_retry);
                 NotWaitingCommandAck = true;
                 printLog("子機サーチ終了");
             });
@@ -500,7 +500,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                     return;
                 if (TwlS01lcHandleViewModels.Count() == 0) return;
                 // Data register 1: writing 0x01 starts measurement, and 0x00 stops it.
-                int iRet = await bravetoMnstbpControl.ForceDataRegister(id, 1, 1, new byte[] { 0x01 });
+                int iRet = await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.START_MEASUREMNT, 1, new byte[] { 0x01 });
                 if (iRet == 0)
                 {
                     printLog(string.Format("ID{0}:コマンド送信成功/計測開始", id));
@@ -515,7 +515,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 if (!bravetoMnstbpControl.IsOpen)
                     return;
                 if (TwlS01lcHandleViewModels.Count() == 0) return;
-                int iRet = await bravetoMnstbpControl.ForceDataRegister(id, 1, 1, new byte[] { 0x00 });
+                int iRet = await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.START_MEASUREMNT, 1, new byte[] { 0x00 });
                 if (iRet == 0)
                 {
                     printLog(string.Format("ID{0}:コマンド送信成功/計測停止", id));
@@ -529,7 +529,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 int iRet = 0;
                 foreach (TwlS01lcHandleViewModel vm in TwlS01lcHandleViewModels)
                 {
-                    iRet = await bravetoMnstbpControl.ForceDataRegister(vm.ID, 1, 1, new byte[] { 0x01});
+                    iRet = await bravetoMnstbpControl.ForceDataRegister(vm.ID, Constants.DATA_REGISTER_ADDR.START_MEASUREMNT, 1, new byte[] { 0x01});
                     if (iRet == 0)
                     {
                         printLog(string.Format("ID{0}:コマンド送信成功/データ送信開始", vm.ID));
@@ -566,9 +566,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 if (!bravetoMnstbpControl.IsOpen)
                     return;
                 if (_TwlS01lcHandleViewModels.Count == 0) return;
-                bool flg = false;
-                String str_id = id == 120 ? "全機" : "子機" + id.ToString();
-                int iRet = await bravetoMnstbpControl.ForceDataRegister(id, 1, 1, new byte[] { 0 });
+                int iRet = await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.START_MEASUREMNT, 1, new byte[] { 0 });
                 if (iRet == 0)
                 {
                     printLog(string.Format("ID{0}:コマンド送信成功/停止", id));
@@ -629,7 +627,6 @@ namespace BravetoMnstbpControlWPF.ViewModel
                  if (vms == null)
                      return;
 
-                 bool flg = false;
                  int iRet = 0;
                  NotWaitingCommandAck = false;
                  foreach (TwlS01lcHandleViewModel vm in vms)
@@ -766,10 +763,8 @@ namespace BravetoMnstbpControlWPF.ViewModel
                      // the calibration flow writes. size_write must stay equal to the payload
                      // length.
                      byte size_write = (byte)(Constants.SIZE_HOLD_REGISTER() - 9);
-                     float offset = vm.BP.offset;
-                     byte[] offset_bytes = BitConverter.GetBytes(offset);
-                     float gain = vm.BP.gain;
-                     byte[] gain_bytes = BitConverter.GetBytes(gain);
+                     byte[] offset_bytes = BitConverter.GetBytes(vm.BP.offset);
+                     byte[] gain_bytes = BitConverter.GetBytes(vm.BP.gain);
                      byte[] unit_byte = new byte[8];
                      // The unit text goes into 8 zero-filled bytes, so shorter units are
                      // zero-padded. Encoding.ASCII turns non-ASCII characters into '?'. The length
@@ -831,16 +826,15 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 if (_selectedTwlS01lcHandleViewModel == null)
                     return;
                 byte id = _selectedTwlS01lcHandleViewModel.ID;
-                int ret = await bravetoMnstbpControl.ForceDataRegister(id, 7, 1, new byte[] { 0x01 });
+                await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.AD_ON, 1, new byte[] { 0x01 });
 
-                Tuple<int, byte[]> result = await bravetoMnstbpControl.ReadDataRegister(id, 11, 3);
+                await bravetoMnstbpControl.ReadDataRegister(id, Constants.DATA_REGISTER_ADDR.AD_VAL, Constants.LEN_DATA_REGISTER_CONTENT.AD_VAL);
             });
             _sendCalibResultCommand = new RelayCommand(() =>
              {
              });
-            _saveNewCommand = new RelayCommand<byte>((byte _id) =>
+            _saveNewCommand = new RelayCommand<byte>((byte id) =>
             {
-                byte id = _id;
                 // The path is fixed, and the ID only names the file; every unit's row is
                 // serialized. FileMode.Create truncates, so the seek to end lands at position 0.
                 using (FileStream fs = File.Open("C:\\tmp\\" + "test" + id.ToString() + ".json", FileMode.Create))
@@ -867,7 +861,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 {
                     foreach (TwlS01lcHandleViewModel vm in TwlS01lcHandleViewModels)
                     {
-                        int iRet = await bravetoMnstbpControl.ForceDataRegister(vm.ID, 0, 1, new byte[] { 0x01 });
+                        int iRet = await bravetoMnstbpControl.ForceDataRegister(vm.ID, Constants.DATA_REGISTER_ADDR.CLR_ADVAL_BUF, 1, new byte[] { 0x01 });
                         if (iRet == 0)
                         {
                             printLog(string.Format("ID={0} データレジスタ書き込み成功:クリアバッファ", vm.ID));
@@ -880,7 +874,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 }
                 else
                 {
-                    int iRet = await bravetoMnstbpControl.ForceDataRegister(id, 0, 1, new byte[] { 0x01 });
+                    int iRet = await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.CLR_ADVAL_BUF, 1, new byte[] { 0x01 });
                     if (iRet == 0)
                     {
                         printLog(string.Format("ID={0} データレジスタ書き込み成功:クリアバッファ", id));
@@ -929,7 +923,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                        
                         for (int i=0;i < 3;i++)
                         {
-                            var result = await bravetoMnstbpControl.ReadDataRegister(id, 29, 1);
+                            var result = await bravetoMnstbpControl.ReadDataRegister(id, Constants.DATA_REGISTER_ADDR.DUMMY_DATA, 1);
                             if (result.Item1 == 0)
                             {
                                 break;
@@ -1056,7 +1050,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
             });
             _getSettingCommand = new RelayCommand<byte>(async id =>
             {
-                int result = await read_hold_register_async(id);
+                await read_hold_register_async(id);
 
             });
 
@@ -1064,7 +1058,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
             // write.
             _rebootCommand = new RelayCommand<byte>(async id =>
             {
-                int ret = await bravetoMnstbpControl.ForceDataRegister(id, 30, 1, new byte[] { 0x01 });
+                await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.REBOOT, 1, new byte[] { 0x01 });
             });
 
             _createSaveSamplingDataFile = new RelayCommand<byte>((byte id) =>
@@ -1089,8 +1083,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                         // File.Create truncates an existing file, and it is closed at once,
                         // leaving an empty file. The path is not stored on the unit;
                         // _selectSaveSamplingDataFile does that.
-                        var f = File.Create(fileName);
-                        f.Close();
+                        File.Create(fileName).Close();
                     }
                 }
             });
@@ -1132,8 +1125,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
             // not sent when the channel is refused.
             _setParentSettingCommand = new RelayCommand(async () =>
             {
-                int ch = _ChParent;
-                int ret = await bravetoMnstbpControl.SetChannelOfParentDevice(ch);
+                int ret = await bravetoMnstbpControl.SetChannelOfParentDevice(_ChParent);
                 if (ret == -1)
                 {
                     Messenger.Default.Send(new ErrorMessage("チャネルの設定値は1～13です."));
@@ -1236,7 +1228,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                         return;
                     // The payload is start flag 0x01, then the number of samples to discard, then
                     // the averaging exponent, matching the delay formula below.
-                    iRet = await bravetoMnstbpControl.ForceDataRegister(id, 7, 3, new byte[] { 0x01, discard_times, average_times });
+                    iRet = await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.AD_ON, 3, new byte[] { 0x01, discard_times, average_times });
                     if (iRet != 0)
                     {
                         Messenger.Default.Send(new ErrorMessage("キャリブレーションが\n失敗しました."));
@@ -1245,19 +1237,19 @@ namespace BravetoMnstbpControlWPF.ViewModel
                     // The first poll waits discard_times/80 seconds plus 2^average_times × 100 ms.
                     // With 100 and 7 this is 1250 ms + 12800 ms = 14050 ms. Raising average_times
                     // by one doubles the second term.
-                    await Task.Delay((int)((float)discard_times / 80.0f * 1000.0f) + (1 << average_times) * 100);
+                    await Task.Delay((int)(discard_times / 80.0f * 1000.0f) + (1 << average_times) * 100);
                     // 結果はResultStatへ.ResultStat==1であれば結果を読み出す.
                     while (true)
                     {
                         // Reads data registers 10..13: the status byte and then the three bytes of
                         // the raw value.
-                        Tuple<int, byte[]> result = await bravetoMnstbpControl.ReadDataRegister(id, 10, 4);
+                        Tuple<int, byte[]> result = await bravetoMnstbpControl.ReadDataRegister(id, Constants.DATA_REGISTER_ADDR.AD_VAL_READY, 4);
                         if (result.Item1 != 0)
                         {
                             Messenger.Default.Send(new ErrorMessage("キャリブレーションが\n失敗しました."));
                             return;
                         }
-                        if (result.Item2[0] == (byte)1)
+                        if (result.Item2[0] == 1)
                         {
                             // Items 1..3 hold a 24-bit two's-complement value, low byte first;
                             // Item2[0] is the status byte. Values above 0x7FFFFF are negative, and
@@ -1314,7 +1306,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 // low three bytes of each int are sent (BitConverter is little-endian here), so
                 // each value must fit -8388608..8388607 to read back unchanged. The nine bytes are
                 // Zero, Neg3, Pos3, each low byte first.
-                int ret = await bravetoMnstbpControl.PresetHoldRegister(id, 45, 9, new byte[] { rawDataZeroBytes[0], rawDataZeroBytes[1], rawDataZeroBytes[2],
+                int ret = await bravetoMnstbpControl.PresetHoldRegister(id, Constants.HOLD_REGISTER_ADDR.RAW_DATA_ZERO, 9, new byte[] { rawDataZeroBytes[0], rawDataZeroBytes[1], rawDataZeroBytes[2],
                                                                                                  rawDataNeg3[0] , rawDataNeg3[1]  , rawDataNeg3[2] ,
                                                                                                  rawDataPos3[0] , rawDataPos3[1]  , rawDataPos3[2] });
                 if (ret == 0)
@@ -1334,7 +1326,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
                 if (_fg == false)
                     return;
 
-                iRet = await bravetoMnstbpControl.ForceDataRegister(id, 30, 1, new byte[] { 0x01 });
+                iRet = await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.REBOOT, 1, new byte[] { 0x01 });
                 if (iRet != 0)
                 {
                     Messenger.Default.Send(new ErrorMessage("再起動\n失敗しました."));
@@ -1359,7 +1351,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
             {
                 return -1;
             }
-            Tuple<int, byte[]> result = await bravetoMnstbpControl.ReadHoldRegister(id, (byte)0, Constants.SIZE_HOLD_REGISTER());
+            Tuple<int, byte[]> result = await bravetoMnstbpControl.ReadHoldRegister(id, 0, Constants.SIZE_HOLD_REGISTER());
             if (result.Item1 == 0)
             {
                 printLog(string.Format("保持レジスタ読み出し成功 ID:{0}", id));
@@ -1552,7 +1544,7 @@ namespace BravetoMnstbpControlWPF.ViewModel
         /// </summary>
         private async Task<int> send_time_adjust_command(byte id, DateTime t)
         {
-            return await bravetoMnstbpControl.ForceDataRegister(id, 14, 8, new byte[]
+            return await bravetoMnstbpControl.ForceDataRegister(id, Constants.DATA_REGISTER_ADDR.TIME_REGISTER_SET, 8, new byte[]
             {
                 0x01,
                 (byte)(t.Year & 0xFF), (byte)(t.Year >> 8),
